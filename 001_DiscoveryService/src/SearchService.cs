@@ -40,7 +40,10 @@ namespace DiscoveryService
                 ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                 // Only one server instance is allowed, so clients are served one at a time. Buffer
                 // sizes of 0 use the system defaults.
-                var pipeserver = new NamedPipeServerStream("TorvadexDiscovery", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.None, 0, 0, ps);
+                // Mono on Unix has neither message mode nor pipe security; one line each way works in byte mode
+                var pipeserver = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new NamedPipeServerStream("TorvadexDiscovery", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0)
+                    : new NamedPipeServerStream("TorvadexDiscovery", PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.None, 0, 0, ps);
                 pipeserver.WaitForConnection();
 
                 StreamReader sr = new StreamReader(pipeserver);

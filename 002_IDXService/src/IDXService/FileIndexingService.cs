@@ -47,7 +47,7 @@ namespace IDXService
         /// </summary>
         private static void PrintException(Exception ex)
         {
-            
+            Log.WriteLog(String.Format("File system watcher error {0}", ex), LogType.IndexingService);
         }
         /// <summary>
         /// Queue of documents awaiting indexing
@@ -101,6 +101,18 @@ namespace IDXService
         /// </summary>
         private static void OnCreated(object sender, FileSystemEventArgs e)
         {
+            // LoadFolder's rules for one file, but not its size rule: a new file is often still empty here
+            string document = e.FullPath;
+            if (IDX.generalSettings.AllowedExtensions.Any(document.ToLower().EndsWith) && document.ToLower().IndexOf("\\recycle bin\\") == -1 && !document.StartsWith("~") && IDX.BasicEditionMaxFilesBreached == false)
+            {
+                IDX.MainDocumentCount++;
+                if (!IDX.generalSettings.Ravioli.HasLicense && IDX.MainDocumentCount > 99)
+                {
+                    IDX.BasicEditionMaxFilesBreached = true;
+                    Log.WriteLog("FI Breach Set", LogType.Master);
+                }
+                IDX.FlushToDisk("INSERT INTO Document(Id, DocumentPath, LastWriteChecksum, DocumentName) VALUES(@1, @2, 0, @3);", LogType.IndexingService, DatabaseType.Index, IDX.MainDocumentCount, WebUtility.HtmlEncode(document), WebUtility.HtmlEncode(Path.GetFileName(document)));
+            }
         }
         /// <summary>
         /// Handle delete events raised by file system watchers

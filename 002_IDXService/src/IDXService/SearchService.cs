@@ -384,7 +384,10 @@ namespace IDXService
                         new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                         PipeAccessRights.ReadWrite,
                         AccessControlType.Allow));
-                NamedPipeServerStream pipeServer = new NamedPipeServerStream(
+                // Mono on Unix has neither message mode nor pipe security; one line each way works in byte mode
+                NamedPipeServerStream pipeServer = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new NamedPipeServerStream(IDX.CrestadoroInstanceName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0)
+                    : new NamedPipeServerStream(
                     IDX.CrestadoroInstanceName,
                     PipeDirection.InOut,
                     1,
