@@ -17,7 +17,7 @@ namespace IDXService
 
             try
             {
-                using (WordprocessingDocument wordDoc = WordprocessingDocument.Open(documentPath, true))
+                using (WordprocessingDocument wordDoc = WordprocessingDocument.Open(documentPath, false))
                 {
                     text = wordDoc.MainDocumentPart.Document.Body.InnerText;
                 }
