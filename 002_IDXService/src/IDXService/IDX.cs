@@ -33,6 +33,11 @@ namespace IDXService
         public static string optimizerLog = string.Empty;
         public static string unhandlederrorlog = string.Empty;
 
+        private static readonly string[] TextExtensions = { "txt", "csv", "log", "xml", "htm", "html", "json" };
+        private static readonly string[] ImageExtensions = { "jpg", "jpeg", "png", "gif", "bmp" };
+        // the extensions that LoadFileContentsIntoString reads, as settings name them
+        private static readonly string[] ReadableExtensions = TextExtensions.Concat(new[] { "pdf", "docx" }).Concat(ImageExtensions).Select(extension => "." + extension).ToArray();
+
         public static ServiceSettings serviceSettings = new ServiceSettings();
         public static GeneralSettings generalSettings = new GeneralSettings();
 
@@ -76,8 +81,6 @@ namespace IDXService
 
         private static readonly DateTime ExpiryDate = new DateTime(2027, 12, 31);
         private static readonly Regex WordPattern = new Regex(@"[\p{L}\p{N}]+", RegexOptions.Compiled);
-        private static readonly string[] TextExtensions = { "txt", "csv", "log", "xml", "htm", "html", "json" };
-        private static readonly string[] ImageExtensions = { "jpg", "jpeg", "png", "gif", "bmp" };
 
         private static readonly Dictionary<DatabaseType, string> Schema = new Dictionary<DatabaseType, string>
         {
@@ -100,8 +103,8 @@ namespace IDXService
         public class GeneralSettings
         {
             public bool IndexingAllowed { get; set; } = true;
-            public string[] AllowedExtensions { get; set; } = { ".txt", ".csv", ".log", ".xml", ".htm", ".html", ".json", ".pdf", ".docx", ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
-            public string[] KnownExtensions { get; set; } = { ".txt", ".csv", ".log", ".xml", ".htm", ".html", ".json", ".pdf", ".docx", ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
+            public string[] AllowedExtensions { get; set; } = ReadableExtensions.ToArray();
+            public string[] KnownExtensions { get; set; } = ReadableExtensions.ToArray();
             public int MaxThreads { get; set; } = 1;
             public CustomSettings CustomSettings { get; set; } = new CustomSettings();
             public RavioliSettings Ravioli { get; set; } = new RavioliSettings();
@@ -221,9 +224,8 @@ namespace IDXService
             {
                 foreach (DatabaseType databaseType in Schema.Keys)
                 {
-                    using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + DatabasePath(databaseType)))
+                    using (SQLiteConnection connection = OpenConnection(databaseType))
                     {
-                        connection.Open();
                         using (SQLiteCommand command = connection.CreateCommand())
                         {
                             command.CommandText = Schema[databaseType];
@@ -552,7 +554,7 @@ namespace IDXService
             sql.AppendFormat("DELETE FROM Occurence WHERE DocumentId={0};", documentId);
             for (int i = 0; i < occurences.Count; i += 990)
             {
-                sql.AppendFormat("INSERT INTO Occurence(DocumentId,ElementId,OccurenceCount) VALUES{0};", string.Join(",", occurences.Skip(i).Take(990)));
+                sql.AppendFormat("INSERT INTO Occurence(DocumentId,ElementId,OccurenceCount) VALUES{0};", string.Join(",", occurences.GetRange(i, Math.Min(990, occurences.Count - i))));
             }
             long lastWriteChecksum = CalculateSecondsSinceEpoch(File.GetLastWriteTime(WebUtility.HtmlDecode(documentPath)));
             if (lastWriteChecksum < 0)
