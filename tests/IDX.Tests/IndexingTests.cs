@@ -64,6 +64,7 @@ namespace IDXService.Tests
         {
             using (Instance instance = new Instance())
             {
+                Instance.LetTheOptimizerGoIdle();
                 instance.WriteText("long.txt", string.Join(" ", Enumerable.Range(1, 150).Select(i => "word" + i)));
                 instance.AddFolder();
                 Assert.True(Instance.WaitFor(() => Instance.Search("word99").FilesFound == 1));
@@ -93,6 +94,7 @@ namespace IDXService.Tests
         {
             using (Instance instance = new Instance())
             {
+                Instance.LetTheOptimizerGoIdle();
                 Instance.Send("SISKO-SEVEN-ONE-GREEN-UPDATE-MAX-THREADS {\"MinSizeForLargeFilesInMB\":1}");
                 StringBuilder big = new StringBuilder();
                 while (big.Length < IDX.OneMBInBytes + 1000)

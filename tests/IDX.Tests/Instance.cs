@@ -93,6 +93,15 @@ namespace IDXService.Tests
             Send("SISKO-SEVEN-ONE-GREEN-ADD-FOLDER " + Folder);
         }
 
+        /// <summary>
+        /// The optimizer's worker looks at the index up to a second after the ready signal; with
+        /// nothing to do it idles a minute, so that a test can drive the optimizer itself.
+        /// </summary>
+        public static void LetTheOptimizerGoIdle()
+        {
+            Thread.Sleep(2000);
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 30)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
