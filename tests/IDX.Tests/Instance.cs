@@ -1,8 +1,10 @@
 using System;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Newtonsoft.Json;
@@ -49,7 +51,7 @@ namespace IDXService.Tests
             Thread.Sleep(500);
             OnStop();
             Thread.Sleep(1500);
-            Send(string.Empty);
+            Task.Run(() => Send(string.Empty)).Wait(5000);
             Directory.Delete(Folder, true);
             base.Dispose(disposing);
         }
@@ -143,6 +145,28 @@ namespace IDXService.Tests
             string path = Path.Combine(Folder, name);
             File.WriteAllText(path, text);
             return path;
+        }
+
+        /// <summary>
+        /// A named pipe in the folder: whoever reads it waits until the test writes to it.
+        /// </summary>
+        public string MakeFifo(string name)
+        {
+            string path = Path.Combine(Folder, name);
+            Process.Start("mkfifo", path).WaitForExit();
+            return path;
+        }
+
+        /// <summary>
+        /// Writes to a named pipe once its reader has opened it, from another process: Mono's share
+        /// rules keep a process from writing to a file that it reads.
+        /// </summary>
+        public static bool Feed(string fifo, string text)
+        {
+            Process writer = Process.Start(new ProcessStartInfo("dd", "status=none of=" + fifo) { UseShellExecute = false, RedirectStandardInput = true });
+            writer.StandardInput.Write(text);
+            writer.StandardInput.Close();
+            return writer.WaitForExit(30000);
         }
 
         public string WriteDocx(string name, string text)

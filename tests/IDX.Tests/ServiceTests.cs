@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace IDXService.Tests
@@ -36,6 +40,14 @@ namespace IDXService.Tests
                 IDX.SearchResults other = Instance.Send<IDX.SearchResults>("hello");
                 Assert.False(other.Success);
                 Assert.Equal("malformed request", other.StatusMessage);
+
+                // a request that fails gets an empty answer, and the next one is answered again
+                IDX.FlushToDisk("ALTER TABLE Folder RENAME TO FolderAside;", LogType.Master, DatabaseType.Folder);
+                Task<string> failing = Task.Run(() => Instance.Send("SISKO-SEVEN-ONE-GREEN-GET-FOLDERS"));
+                Assert.True(failing.Wait(10000));
+                Assert.Null(failing.Result);
+                IDX.FlushToDisk("ALTER TABLE FolderAside RENAME TO Folder;", LogType.Master, DatabaseType.Folder);
+                Assert.True(Instance.Send<IDX.SearchResults>("SISKO-SEVEN-ONE-GREEN").Success);
             }
         }
 
@@ -103,6 +115,10 @@ namespace IDXService.Tests
                 string inside = instance.WriteText("inside.txt", "inside text");
                 string outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
                 File.WriteAllText(outside, "outside text");
+                int mask = umask(0x3F);
+                string secret = instance.WriteText("secret.txt", "secret text");
+                // the pipe is open to every user, as its Windows rule makes it; its socket is made anew for each request
+                umask(0);
                 instance.AddFolder();
 
                 IDX.SearchResults found = Instance.Send<IDX.SearchResults>("SISKO-SEVEN-ONE-GREEN-GET-FILE " + inside);
@@ -113,6 +129,15 @@ namespace IDXService.Tests
                 Assert.False(refused.Success);
                 Assert.Equal("file not found", refused.StatusMessage);
                 File.Delete(outside);
+
+                // a file is read with the rights of the user who asks for it
+                string perl = "$p = shift; for (1..25) { last if $s = IO::Socket::UNIX->new($p); select undef, undef, undef, 0.2 } print $s shift, qq(\\n); print scalar <$s>";
+                Process client = Process.Start(new ProcessStartInfo("setpriv", string.Format("--reuid=65534 --regid=65534 --clear-groups perl -MIO::Socket::UNIX -e \"{0}\" {1} \"SISKO-SEVEN-ONE-GREEN-GET-FILE {2}\"", perl, Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + IDX.CrestadoroInstanceName), secret)) { UseShellExecute = false, RedirectStandardOutput = true });
+                IDX.SearchResults denied = JsonConvert.DeserializeObject<IDX.SearchResults>(client.StandardOutput.ReadToEnd());
+                umask(mask);
+                Assert.False(denied.Success);
+                Assert.DoesNotContain("secret text", denied.StatusMessage);
+                Assert.True(Instance.Send<IDX.SearchResults>("SISKO-SEVEN-ONE-GREEN-GET-FILE " + secret).Success);
             }
         }
 
@@ -157,6 +182,9 @@ namespace IDXService.Tests
             Assert.Equal(string.Empty, Instance.Send("hello", "TorvadexDiscovery"));
             discovery.Stop();
         }
+
+        [DllImport("libc")]
+        private static extern int umask(int mask);
 
         private class Discovery : DiscoveryService.MasterService
         {

@@ -135,11 +135,13 @@ namespace IDXService
                     string folderPath = JsonConvert.DeserializeObject<List<IDX.Folder>>(GetFolders()).Where(f => f.FolderId == idToRemove).First().FolderPath;
                     if (!string.IsNullOrEmpty(folderPath))
                     {
+                        // documents are stored HTML-encoded; the folder's separator ends the prefix, and LIKE's wildcards are escaped
+                        string folderPattern = WebUtility.HtmlEncode(folderPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar).Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_").Replace("[", @"\[") + "%";
                         if (IDX.serviceSettings.UseCustomSqlServer == true)
                         {
-                            using (var command = new System.Data.SqlClient.SqlCommand($@"SELECT Id FROM Document WHERE DocumentPath LIKE @folderPath"))
+                            using (var command = new System.Data.SqlClient.SqlCommand($@"SELECT Id FROM Document WHERE DocumentPath LIKE @folderPath ESCAPE '\'"))
                             {
-                                command.Parameters.AddWithValue("@folderPath", $@"{folderPath}%");
+                                command.Parameters.AddWithValue("@folderPath", folderPattern);
                                 Log.WriteLog($@"removing folder matches for {folderPath}", LogType.SearchService);
                                 var data = IDX.InvokeCustomSqlDb(command);
                                 foreach (System.Data.DataRow row in data.Rows)
@@ -152,8 +154,8 @@ namespace IDXService
                         {
                             using (SQLiteCommand command = IDX._indexConnection.CreateCommand())
                             {
-                                command.CommandText = $@"SELECT Id FROM Document WHERE DocumentPath LIKE @folderPath;";
-                                command.Parameters.AddWithValue("@folderPath", $@"{folderPath}%");
+                                command.CommandText = $@"SELECT Id FROM Document WHERE DocumentPath LIKE @folderPath ESCAPE '\';";
+                                command.Parameters.AddWithValue("@folderPath", folderPattern);
                                 SQLiteDataReader reader = command.ExecuteReader();
                                 if (reader.HasRows)
                                 {
@@ -187,6 +189,7 @@ namespace IDXService
                     if (folderToRemove != null)
                     {
                         IDX.watchedFolders.Remove(folderToRemove);
+                        folderToRemove.Dispose();
                     }
                 }
             }
@@ -288,7 +291,7 @@ namespace IDXService
                     string whereClause = "WHERE Element.ElementValue LIKE '%" + search + "%'";
                     if (ExactMatchOnly == false)
                     {
-                        string[] searchWords = search.Split(new char[] { ' ' });
+                        string[] searchWords = search.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         if (searchWords.Length > 1)
                         {
                             foreach (string word in searchWords)
@@ -377,7 +380,9 @@ namespace IDXService
         {
             Task.Factory.StartNew(() =>
             {
-
+                NamedPipeServerStream pipeServer = null;
+                try
+                {
                 PipeSecurity pipeSecurity = new PipeSecurity();
                 pipeSecurity.AddAccessRule(
                     new PipeAccessRule(
@@ -385,7 +390,7 @@ namespace IDXService
                         PipeAccessRights.ReadWrite,
                         AccessControlType.Allow));
                 // Mono on Unix has neither message mode nor pipe security; one line each way works in byte mode
-                NamedPipeServerStream pipeServer = Environment.OSVersion.Platform == PlatformID.Unix
+                pipeServer = Environment.OSVersion.Platform == PlatformID.Unix
                     ? new NamedPipeServerStream(IDX.CrestadoroInstanceName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0)
                     : new NamedPipeServerStream(
                     IDX.CrestadoroInstanceName,
@@ -520,7 +525,9 @@ namespace IDXService
                                     {
                                         try
                                         {
-                                            byte[] file = File.ReadAllBytes(filePath);
+                                            byte[] file = null;
+                                            // read with the rights of the client, not those of the service
+                                            pipeServer.RunAsClient(() => file = File.ReadAllBytes(filePath));
                                             getFileResponse.StatusMessage = Encoding.Default.GetString(file);
                                             getFileResponse.Success = true;
                                         }
@@ -534,8 +541,10 @@ namespace IDXService
                                         getFileResponse.StatusMessage = "file not found";
                                     }
                                 }
-                                catch
+                                catch (Exception e)
                                 {
+                                    getFileResponse.StatusMessage = e.Message;
+                                    Log.WriteLog($@"get file error {e}", LogType.SearchService);
                                 }
                                 response = JsonConvert.SerializeObject(getFileResponse);
                             }
@@ -598,6 +607,12 @@ namespace IDXService
                 catch (Exception e)
                 {
                     Log.WriteLog($@"server dispose error {e}", LogType.SearchService);
+                }
+                }
+                catch (Exception e)
+                {
+                    Log.WriteLog($@"listener error {e}", LogType.SearchService);
+                    pipeServer?.Dispose();
                 }
                 InstanceIsRunning = false;
                 return;
