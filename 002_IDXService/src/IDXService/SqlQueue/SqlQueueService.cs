@@ -50,7 +50,8 @@ namespace IDXService.SqlQueue
                                 {
                                     try
                                     {
-                                        IDX.SqlElement element = IDX.SqlElements.Dequeue();
+                                        // an item leaves the queue once it is written; a failed write is tried again on the next pass
+                                        IDX.SqlElement element = IDX.SqlElements.Peek();
                                         if (element != null)
                                         {
                                             if (IDX.serviceSettings.UseCustomSqlServer == true)
@@ -67,6 +68,7 @@ namespace IDXService.SqlQueue
                                                 catch (Exception e)
                                                 {
                                                     Log.WriteLog($@"error writing to SQL SERVER - {e} - {element.Sql}", LogType.SqlQueue);
+                                                    break;
                                                 }
                                             }
                                             else
@@ -74,6 +76,7 @@ namespace IDXService.SqlQueue
                                                 IDX.FlushToDisk(element.Sql, LogType.SqlQueue, DatabaseType.Index);
                                             }
                                         }
+                                        IDX.SqlElements.Dequeue();
                                     }
                                     catch (Exception e)
                                     {
