@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace IDXService.Tests
@@ -19,6 +21,8 @@ namespace IDXService.Tests
                 Assert.True(Instance.WaitFor(() => !IDX.ChangeInFileExtensionsDetected && !IDX.QueueFullRebuild));
                 string text = instance.WriteText("plain.txt", "apple apple apple banana");
                 string docx = instance.WriteDocx("letter.docx", "apple banana kiwi");
+                DateTime written = new DateTime(2020, 1, 1);
+                File.SetLastWriteTime(docx, written);
                 string pdf = instance.WritePdf("paper.pdf", "apple cherry");
                 string image = Path.Combine(instance.Folder, "photo.jpg");
                 File.WriteAllBytes(image, new byte[] { 0xFF, 0xD8, 0xFF });
@@ -29,6 +33,8 @@ namespace IDXService.Tests
 
                 Assert.Equal(text, Instance.Search("apple").Files[0]);
                 Assert.Equal(new[] { docx }, Instance.Search("kiwi").Files);
+                // reading a document leaves it as it was
+                Assert.Equal(written, File.GetLastWriteTime(docx));
                 Assert.Equal(new[] { pdf }, Instance.Search("cherry").Files);
                 Assert.Equal(new[] { image }, Instance.Search("photo").Files);
                 Assert.Equal(new[] { unknown }, Instance.Search("mystery").Files);
@@ -40,6 +46,39 @@ namespace IDXService.Tests
                 IDX.SearchResults tooShort = Instance.Search("ap");
                 Assert.False(tooShort.Success);
                 Assert.Equal("please enter at least 3 characters", tooShort.StatusMessage);
+            }
+        }
+
+        [Fact]
+        public void AnIndexingPassEndsWhenSwitchedOffOrWhenItFails()
+        {
+            using (Instance instance = new Instance())
+            {
+                instance.AddFolder();
+                Assert.True(Instance.WaitFor(() => IDX.watchedFolders.Count == 1));
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                string pipe = instance.MakeFifo("pipe.txt");
+                Assert.True(Instance.WaitFor(() => Instance.Scalar("SELECT COUNT(*) FROM Document") == 1));
+                instance.WriteText("queued.txt", "queued");
+                Assert.True(Instance.WaitFor(() => Instance.Scalar("SELECT COUNT(*) FROM Document") == 2));
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                Assert.True(Instance.WaitFor(() => IDX.CurrentDocumentBeingIndexed == pipe));
+
+                // switched off while the pass reads the first file, the pass ends and the rest waits
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                Assert.True(Instance.Feed(pipe, "piped"));
+                Assert.True(Instance.WaitFor(() => !IDX.IndexingInProgress, 5));
+                Assert.Equal(0, Instance.Scalar("SELECT LastWriteChecksum FROM Document WHERE DocumentName='queued.txt'"));
+                File.Delete(pipe);
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                Assert.True(Instance.WaitFor(() => Instance.Search("queued").FilesFound == 1));
+
+                // a pass that fails does not keep the next ones from running
+                IDX.FlushToDisk("ALTER TABLE Document RENAME TO DocumentAside;", LogType.Master);
+                Thread.Sleep(2000);
+                IDX.FlushToDisk("ALTER TABLE DocumentAside RENAME TO Document;", LogType.Master);
+                instance.WriteText("later.txt", "later");
+                Assert.True(Instance.WaitFor(() => Instance.Search("later").FilesFound == 1));
             }
         }
 
@@ -86,6 +125,19 @@ namespace IDXService.Tests
                 Assert.Equal(1, Instance.Scalar("SELECT COUNT(*) FROM Element WHERE ElementValue='word7'"));
                 Assert.Equal(0, Instance.Scalar("SELECT COUNT(*) FROM Occurence WHERE ElementId=" + duplicateId));
                 Assert.Equal(1, Instance.Search("word7", true).FilesFound);
+
+                // switched off while the optimizer reads a document, it leaves the document for later
+                string pipe = instance.MakeFifo("pipe.txt");
+                Assert.True(Instance.Feed(pipe, string.Join(" ", Enumerable.Range(1, 150).Select(i => "piped" + i))));
+                Assert.True(Instance.WaitFor(() => optimizer.AreThereAnyFilesLeftToOptimize()));
+                Task optimizing = Task.Run(() => optimizer.OptimizeFile());
+                Assert.True(Instance.WaitFor(() => IDX.CurrentDocumentBeingIndexed == pipe));
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                Assert.True(Instance.Feed(pipe, "piped"));
+                Assert.True(optimizing.Wait(10000));
+                Assert.Equal(0, Instance.Scalar("SELECT Optimized FROM Document WHERE DocumentName='pipe.txt'"));
+                Instance.Send("SISKO-SEVEN-ONE-GREEN-TOGGLE-INDEX-ALLOWED");
+                File.Delete(pipe);
             }
         }
 

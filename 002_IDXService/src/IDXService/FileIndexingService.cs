@@ -90,7 +90,10 @@ namespace IDXService
                             IDX.FlushToDisk(sql, LogType.IndexingService, DatabaseType.Index);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Log.WriteLog(String.Format("Error resetting changed file {0} - {1}", e.FullPath, ex), LogType.IndexingService);
+                    }
 
 
                 }
@@ -103,7 +106,7 @@ namespace IDXService
         {
             // LoadFolder's rules for one file, but not its size rule: a new file is often still empty here
             string document = e.FullPath;
-            if (IDX.generalSettings.AllowedExtensions.Any(document.ToLower().EndsWith) && document.ToLower().IndexOf("\\recycle bin\\") == -1 && !document.StartsWith("~") && IDX.BasicEditionMaxFilesBreached == false)
+            if (IDX.generalSettings.AllowedExtensions.Any(document.ToLower().EndsWith) && document.ToLower().IndexOf("\\recycle bin\\") == -1 && !Path.GetFileName(document).StartsWith("~") && IDX.BasicEditionMaxFilesBreached == false)
             {
                 IDX.MainDocumentCount++;
                 if (!IDX.generalSettings.Ravioli.HasLicense && IDX.MainDocumentCount > 99)
@@ -139,7 +142,7 @@ namespace IDXService
             int documentId = 0;
             if (IDX.serviceSettings.UseCustomSqlServer)
             {
-                using (SqlCommand cmd = new SqlCommand("SELECT Id FROM Document WHERE DocumentPath LIKE @DocumentPath"))
+                using (SqlCommand cmd = new SqlCommand("SELECT Id FROM Document WHERE DocumentPath=@DocumentPath"))
                 {
                     cmd.Parameters.AddWithValue("@DocumentPath", documentPath);
                     DataTable dt = IDX.InvokeCustomSqlDb(cmd, false);
@@ -163,7 +166,7 @@ namespace IDXService
             else
             {
                 SQLiteCommand cmd = IDX._indexConnection.CreateCommand();
-                cmd.CommandText = "SELECT Id FROM Document WHERE DocumentPath LIKE @DocumentPath";
+                cmd.CommandText = "SELECT Id FROM Document WHERE DocumentPath=@DocumentPath";
                 cmd.Parameters.AddWithValue("@DocumentPath", documentPath);
                 SQLiteDataReader rdr = cmd.ExecuteReader();
                 if (rdr.HasRows)
@@ -238,6 +241,7 @@ namespace IDXService
                 {
                     Log.WriteLog(String.Format("ProcessText failure {0} - {1}", documentId, ex), LogType.IndexingService);
                 }
+                throw;
             }
         }
         /// <summary>
@@ -251,6 +255,8 @@ namespace IDXService
             if (IDX.generalSettings.AllowedExtensions.Length != 0 && IDX.generalSettings.IndexingAllowed == true)
             {
                 IDX.IndexingInProgress = true;
+                try
+                {
                 IndexQueue.Clear();
                 // load the documents awaiting analysis
                 if (IDX.serviceSettings.UseCustomSqlServer)
@@ -313,7 +319,7 @@ namespace IDXService
                     Log.WriteLog(String.Format("{0} documents in indexing queue", IndexQueue.Count), LogType.IndexingService);
                     try
                     {
-                        while (IndexQueue.Count > 0)
+                        while (IndexQueue.Count > 0 && IDX.generalSettings.IndexingAllowed)
                         {
                             IDX.WordDocSentences.Clear();
                             // clear the sentences queue to prevent memory overflows/crashes from insane word documents
@@ -479,7 +485,11 @@ namespace IDXService
                     Log.WriteLog("All indexing tasks complete", LogType.IndexingService);
                 }
                 IndexQueue.Clear();
-                IDX.IndexingInProgress = false;
+                }
+                finally
+                {
+                    IDX.IndexingInProgress = false;
+                }
             }
         }
         
@@ -502,7 +512,7 @@ namespace IDXService
                 
                 foreach (string document in documents)
                 {
-                    if (document.ToLower().IndexOf("\\recycle bin\\") == -1 && !document.StartsWith("~") && new FileInfo(document).Length > 0 && IDX.BasicEditionMaxFilesBreached == false)
+                    if (document.ToLower().IndexOf("\\recycle bin\\") == -1 && !Path.GetFileName(document).StartsWith("~") && new FileInfo(document).Length > 0 && IDX.BasicEditionMaxFilesBreached == false)
                     {
                         IDX.MainDocumentCount++;
                         if (!IDX.generalSettings.Ravioli.HasLicense && IDX.MainDocumentCount > 99)
@@ -626,7 +636,7 @@ namespace IDXService
         }
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            File.AppendAllText(IDX.unhandlederrorlog.Replace("###date###", DateTime.Now.ToString("yyyy-MM-dd")), DateTime.Now.ToString() + " - " + e.ToString() + Environment.NewLine);
+            File.AppendAllText(IDX.unhandlederrorlog.Replace("###date###", DateTime.Now.ToString("yyyy-MM-dd")), DateTime.Now.ToString() + " - " + e.ExceptionObject + Environment.NewLine);
         }
         /// <summary>
         /// Service thread processing
@@ -691,6 +701,8 @@ namespace IDXService
                             IndexQueue.Clear();
                             IDX.SqlElements.Clear();
                             IDX.LargeDocuments.Clear();
+                            IDX.watchedFolders.ForEach(folderWatcher => folderWatcher.Dispose());
+                            IDX.watchedFolders.Clear();
                             IDX.FlushToDisk(IDX.serviceSettings.UseCustomSqlServer ? "TRUNCATE TABLE Document;" : "DELETE FROM Document;", LogType.IndexingService, DatabaseType.Index);
                             while (IDX.GetCurrentDocumentCount() > 0)
                             {

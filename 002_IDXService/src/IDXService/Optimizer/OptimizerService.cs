@@ -30,7 +30,8 @@ namespace IDXService.Optimizer
 
         /// <summary>
         /// Re-indexes one document. Optimized=1 is written at the end even when reading or indexing
-        /// threw, so a failing document is not picked again on the next pass.
+        /// threw, so a failing document is not picked again on the next pass; not when indexing was
+        /// switched off meanwhile, so that a skipped document is picked again.
         /// </summary>
         private void ProcessSingleDocument(int singleDocumentId, string singleDocumentPath)
         {
@@ -138,7 +139,10 @@ namespace IDXService.Optimizer
 
                 // Here the id is quoted ('5'), while the other updates use a bare number. Both
                 // forms rely on the database comparing the text with the numeric column.
-                IDX.FlushToDisk(string.Format("UPDATE Document SET Optimized=1 WHERE Id='{0}';", singleDocumentId), LogType.Optimizer);
+                if (IDX.generalSettings.IndexingAllowed)
+                {
+                    IDX.FlushToDisk(string.Format("UPDATE Document SET Optimized=1 WHERE Id='{0}';", singleDocumentId), LogType.Optimizer);
+                }
                 IDX.IndexingInProgress = false;
             }
         }
@@ -636,11 +640,16 @@ namespace IDXService.Optimizer
                             OptimizeElement();
                         }
                     }
+                    else
+                    {
+                        Thread.Sleep(1000);
+                    }
 
                     if (stopRequested) { break; }
 
                     // The worker idles for about 61 seconds only when no work is left; otherwise
-                    // it loops straight away. Stop ends the wait within one second.
+                    // it loops straight away, or a second later when indexing was switched off or
+                    // busy. Stop ends the wait within one second.
                     if (IDX.IndexingInProgress == false && !AreThereAnyElementsLeftToOptimize() && !AreThereAnyFilesLeftToOptimize())
                     {
                         waiting = true;
