@@ -136,7 +136,7 @@ namespace IDXService
                     if (!string.IsNullOrEmpty(folderPath))
                     {
                         // documents are stored HTML-encoded; the folder's separator ends the prefix, and LIKE's wildcards are escaped
-                        string folderPattern = WebUtility.HtmlEncode(folderPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar).Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_").Replace("[", @"\[") + "%";
+                        string folderPattern = WebUtility.HtmlEncode(folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar).Replace(@"\", @"\\").Replace("%", @"\%").Replace("_", @"\_").Replace("[", @"\[") + "%";
                         if (IDX.serviceSettings.UseCustomSqlServer == true)
                         {
                             using (var command = new System.Data.SqlClient.SqlCommand($@"SELECT Id FROM Document WHERE DocumentPath LIKE @folderPath ESCAPE '\'"))
