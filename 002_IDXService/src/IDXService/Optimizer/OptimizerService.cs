@@ -224,13 +224,10 @@ namespace IDXService.Optimizer
                         try
                         {
                             answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0 ? true : false;
-                            // The goto skips past the SQLite branch to the shared return.
-                            goto EndOfSub;
                         }
                         catch
                         {
                             Log.WriteLog("AreThereAnyElementsLeftToOptimize()", LogType.Optimizer);
-                            goto EndOfSub;
                         }
                     }
                 }
@@ -268,7 +265,6 @@ namespace IDXService.Optimizer
                 }
             }
 
-            EndOfSub:;
             return answer;
         }
 
@@ -291,12 +287,10 @@ namespace IDXService.Optimizer
                         try
                         {
                             answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0 ? true : false;
-                            goto EndOfSub;
                         }
                         catch
                         {
                             Log.WriteLog("AreThereAnyFilesLeftToOptimize()", LogType.Optimizer);
-                            goto EndOfSub;
                         }
                     }
                 }
@@ -332,7 +326,6 @@ namespace IDXService.Optimizer
                 }
             }
 
-        EndOfSub:;
             return answer;
         }
 
@@ -359,13 +352,10 @@ namespace IDXService.Optimizer
                                 {
                                     documentId = Convert.ToInt32(sqlAnswer.Rows[0]["Id"]);
                                     documentPath = sqlAnswer.Rows[0]["DocumentPath"].ToString();
-
-                                    goto EndOfSub;
                                 }
                                 catch
                                 {
                                     Log.WriteLog("Error during SQL Optimizer getNextRecord (FILE)", LogType.Optimizer);
-                                    goto EndOfSub;
                                 }
                             }
                         }
@@ -403,7 +393,6 @@ namespace IDXService.Optimizer
                         }
                     }
 
-                    EndOfSub:;
                     // The document is processed only if a row with a positive id and a non-empty
                     // path was read. A failed read still reloads elements and clears the active
                     // flag below.
@@ -450,14 +439,11 @@ namespace IDXService.Optimizer
                                 recId = sqlAnswer.Rows[0]["Id"].ToString();
                                 val = sqlAnswer.Rows[0]["ElementValue"].ToString();
                                 returnStatus = true;
-
-                                goto EndOfSub;
                             }
                             catch
                             {
                                 Log.WriteLog("Error during SQL Optimizer getNextRecord", LogType.Master);
                                 returnStatus = false;
-                                goto EndOfSub;
                             }
                         }
                     }
@@ -496,7 +482,6 @@ namespace IDXService.Optimizer
                     }
                 }
 
-                EndOfSub:;
                 if (returnStatus == true)
                 {
                     IDX.OptimizerIsActive = true;
@@ -504,7 +489,6 @@ namespace IDXService.Optimizer
                     // literals below. For example, O'Neil becomes O''Neil.
                     string escapedVal = (val ?? string.Empty).Replace("'", "''");
                     
-                    // step 2
                     sqlElementForReconciler = IDX.serviceSettings.UseCustomSqlServer == true ? "SELECT TOP(1) Id FROM Element WHERE Optimized=1 AND ElementValue='" + escapedVal + "';" : "SELECT Id FROM Element WHERE Optimized=1 AND ElementValue='" + escapedVal + "' LIMIT 1;";
 
                     if (IDX.serviceSettings.UseCustomSqlServer == true)
@@ -517,13 +501,10 @@ namespace IDXService.Optimizer
                                 try
                                 {
                                     recId = sqlAnswer.Rows[0]["Id"].ToString();
-
-                                    goto EndOfExistingIdCheck;
                                 }
                                 catch
                                 {
                                     Log.WriteLog("Error during SQL Optimizer checkForExistingOptimisedId", LogType.Master);
-                                    goto EndOfExistingIdCheck;
                                 }
                             }
                         }
@@ -560,13 +541,11 @@ namespace IDXService.Optimizer
                         }
                     }
                     
-                    EndOfExistingIdCheck:;
                     // recId is not empty here if either the optimized match or the original
                     // unoptimized row was found. With no match, the row merges with itself:
                     // duplicates with other ids are removed and it is marked Optimized=1.
                     if (!string.IsNullOrEmpty(recId))
                     {
-                        //reconciler yes
                         //query found, so reload all attached documents and all attached occurences with new recId
                         sqlElementForReconciler = "SELECT * FROM Occurence WHERE ElementId IN (SELECT Id FROM Element WHERE ElementValue='" + escapedVal + "' AND Id<>'" + recId + "');";
                         // Occurrences are repointed before the duplicate Element rows are deleted,
