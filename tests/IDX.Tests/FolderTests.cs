@@ -46,7 +46,7 @@ namespace IDXService.Tests
                 Assert.True(Instance.WaitFor(() => Instance.Search("turnip").FilesFound == 0));
 
                 // the orphan check takes the deleted file's row away
-                IDX.ProtocolCheck();
+                IDX.OrphanCheck();
                 Assert.Equal(0, Instance.Scalar("SELECT COUNT(*) FROM Document WHERE DocumentPath='ORPHANEDFILE'"));
                 Assert.Equal(2, Instance.Scalar("SELECT COUNT(*) FROM Document"));
             }

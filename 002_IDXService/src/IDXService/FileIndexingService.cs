@@ -203,19 +203,19 @@ namespace IDXService
         {
             try
             {
-                var cargoObject = IDX.IndexData(fileText, IDX.generalSettings.CustomSettings.FirstPassMaxWordsToIndex, false);
-                if (cargoObject.Elements.Count > 0)
+                var indexingPackets = IDX.IndexData(fileText, IDX.generalSettings.CustomSettings.FirstPassMaxWordsToIndex, false);
+                if (indexingPackets.Elements.Count > 0)
                 {
-                    if (cargoObject.WordCountReached)
+                    if (indexingPackets.WordCountReached)
                     {
-                        IDX.CreateSqlObjectFromElementArray(cargoObject.Elements, documentId, documentPath, false);
+                        IDX.CreateSqlObjectFromElementArray(indexingPackets.Elements, documentId, documentPath, false);
                     }
                     else
                     {
-                        IDX.CreateSqlObjectFromElementArray(cargoObject.Elements, documentId, documentPath, true);
+                        IDX.CreateSqlObjectFromElementArray(indexingPackets.Elements, documentId, documentPath, true);
                     }
-                    cargoObject.Elements.Clear();
-                    cargoObject.Elements.Capacity = 0;
+                    indexingPackets.Elements.Clear();
+                    indexingPackets.Elements.Capacity = 0;
                 }
                 else
                 {
@@ -475,7 +475,7 @@ namespace IDXService
                         Log.WriteLog(String.Format("Filetype extrapolation error {0}", ex), LogType.Statistics);
                     }
                     // perform orphaned values validation check
-                    IDX.ProtocolCheck();
+                    IDX.OrphanCheck();
                     Log.WriteLog("Completed analysis pass", LogType.IndexingService);
                     IndexQueue.Clear();
                     if (IDX.CurrentDocumentBeingIndexed.Length > 0)
@@ -505,7 +505,7 @@ namespace IDXService
             {
                 if (IsNew)
                 {
-                int zeroedElements = 0;
+                int documentsInBatch = 0;
                 string sql = "INSERT INTO Document(Id, DocumentPath, LastWriteChecksum, DocumentName) VALUES";
                 string internalSql = string.Empty;
                 List<string> documents = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Where(file => IDX.generalSettings.AllowedExtensions.Any(file.ToLower().EndsWith)).ToList();
@@ -520,19 +520,19 @@ namespace IDXService
                             IDX.BasicEditionMaxFilesBreached = true;
                             Log.WriteLog("FI Breach Set", LogType.Master);
                         }
-                            zeroedElements++;
+                            documentsInBatch++;
                             sql += String.Format("({0}, '{1}', 0, '{2}'),", IDX.MainDocumentCount, WebUtility.HtmlEncode(document), WebUtility.HtmlEncode(Path.GetFileName(document)));
-                            if (zeroedElements > 990)
+                            if (documentsInBatch > 990)
                             {
                                 // batch queries when the insert amount exceeds the breakpoint
                                 sql = sql.Substring(0, sql.Length - 1) + ";";
                                 internalSql += sql;
                                 sql = "INSERT INTO Document(Id, DocumentPath, LastWriteChecksum, DocumentName) VALUES";
-                                zeroedElements = 0;
+                                documentsInBatch = 0;
                             }
                     }
                 }             
-                if (zeroedElements > 0)
+                if (documentsInBatch > 0)
                 {
                     sql = sql.Substring(0, sql.Length - 1) + ";";
                     internalSql += sql;

@@ -663,7 +663,7 @@ namespace IDXService
         /// <summary>
         /// The orphan check: documents whose files were deleted go, with their occurrences.
         /// </summary>
-        public static void ProtocolCheck()
+        public static void OrphanCheck()
         {
             FlushToDisk("DELETE FROM Occurence WHERE DocumentId IN (SELECT Id FROM Document WHERE DocumentPath='ORPHANEDFILE');DELETE FROM Document WHERE DocumentPath='ORPHANEDFILE';", LogType.IndexingService, DatabaseType.Index);
         }

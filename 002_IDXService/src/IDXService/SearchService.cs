@@ -26,8 +26,8 @@ namespace IDXService
 
         public void Start()
         {
-            var ServiceThread = new Thread(new ThreadStart(this.ServiceThread)) { IsBackground = true };
-            ServiceThread.Start();
+            var thread = new Thread(ServiceThread) { IsBackground = true };
+            thread.Start();
         }
 
         public void Stop()

@@ -178,9 +178,9 @@ namespace IDXService.BadExtensionAnalyzer
                             File.Copy(documentPath, tempDocPath);
                             // Any exception from loading or reading the text rejects DOC, the last
                             // probe.
-                            GetDocText.Doc.TextLoader t = new GetDocText.Doc.TextLoader(tempDocPath);
+                            GetDocText.Doc.TextLoader textLoader = new GetDocText.Doc.TextLoader(tempDocPath);
                             string text;
-                            t.LoadText(out text);
+                            textLoader.LoadText(out text);
                             badFileRootCausePartTwo = "The extension analyzer suggests it might be a DOC file";
                             classificationFound = true;
                         }

@@ -48,13 +48,13 @@ namespace IDXService.LargeFileAnalyzer
                 {
                     try
                     {
-                        foreach (SingleDocumentObject x in SingleIndexQueue.ToList<SingleDocumentObject>())
+                        foreach (SingleDocumentObject singleDocument in SingleIndexQueue.ToList<SingleDocumentObject>())
                         {
                             if (IDX.generalSettings.IndexingAllowed)
                             {
 
-                                string filePath = x.DocumentPath;
-                                int documentId = x.Id;
+                                string filePath = singleDocument.DocumentPath;
+                                int documentId = singleDocument.Id;
 
                                 if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog("Commencing pass on " + filePath, LogType.Optimizer); }
 
@@ -113,7 +113,7 @@ namespace IDXService.LargeFileAnalyzer
 
                                 // The item is removed only when IndexingAllowed was true. The
                                 // Clear below empties the list in either case.
-                                SingleIndexQueue.Remove(x);
+                                SingleIndexQueue.Remove(singleDocument);
                             }
                         }
                     }
@@ -122,7 +122,7 @@ namespace IDXService.LargeFileAnalyzer
                         Log.WriteLog(string.Format("filetype processing error {0}", ex), LogType.Optimizer);
                     }
 
-                    IDX.ProtocolCheck();
+                    IDX.OrphanCheck();
                 }
 
                 IDX.FlushToDisk(string.Format("UPDATE Document SET Optimized=1 WHERE Id='{0}';", singleDocumentId), LogType.Optimizer);

@@ -128,7 +128,7 @@ namespace IDXService.Optimizer
                     Log.WriteLog(string.Format("filetype processing error {0}", ex), LogType.Optimizer);
                 }
 
-                IDX.ProtocolCheck();
+                IDX.OrphanCheck();
 
                 // The current-document marker is cleared on every path, also after an exception,
                 // so no stale path remains visible.
@@ -212,11 +212,11 @@ namespace IDXService.Optimizer
         public bool AreThereAnyElementsLeftToOptimize()
         {
             bool answer = false;
-            string sqlElementForReconciler = "SELECT COUNT(*) FROM Element WHERE Optimized=0;";
+            string sqlStatement = "SELECT COUNT(*) FROM Element WHERE Optimized=0;";
             
             if (IDX.serviceSettings.UseCustomSqlServer == true)
             {
-                using (SqlCommand tempSqlCommand = new SqlCommand(sqlElementForReconciler))
+                using (SqlCommand tempSqlCommand = new SqlCommand(sqlStatement))
                 {
                     var sqlAnswer = IDX.InvokeCustomSqlDb(tempSqlCommand);
                     if (sqlAnswer.Rows.Count == 1)
@@ -236,9 +236,9 @@ namespace IDXService.Optimizer
             {
                 try
                 {
-                    SQLiteCommand reader2 = IDX._indexConnection.CreateCommand();
-                    reader2.CommandText = sqlElementForReconciler;
-                    SQLiteDataReader reader = reader2.ExecuteReader();
+                    SQLiteCommand command = IDX._indexConnection.CreateCommand();
+                    command.CommandText = sqlStatement;
+                    SQLiteDataReader reader = command.ExecuteReader();
                     if (reader.HasRows)
                     {
                         while (reader.Read())
@@ -255,7 +255,7 @@ namespace IDXService.Optimizer
                     }
                     
                     reader.Close();
-                    reader2.Dispose();
+                    command.Dispose();
 
 
                 }
@@ -275,11 +275,11 @@ namespace IDXService.Optimizer
         public bool AreThereAnyFilesLeftToOptimize()
         {
             bool answer = false;
-            string sqlElementForReconciler = "SELECT COUNT(*) FROM Document WHERE Optimized=0 AND LastWriteChecksum > 0;";
+            string sqlStatement = "SELECT COUNT(*) FROM Document WHERE Optimized=0 AND LastWriteChecksum > 0;";
 
             if (IDX.serviceSettings.UseCustomSqlServer == true)
             {
-                using (SqlCommand tempSqlCommand = new SqlCommand(sqlElementForReconciler))
+                using (SqlCommand tempSqlCommand = new SqlCommand(sqlStatement))
                 {
                     var sqlAnswer = IDX.InvokeCustomSqlDb(tempSqlCommand);
                     if (sqlAnswer.Rows.Count == 1)
@@ -299,9 +299,9 @@ namespace IDXService.Optimizer
             {
                 try
                 {
-                    SQLiteCommand reader2 = IDX._indexConnection.CreateCommand();
-                    reader2.CommandText = sqlElementForReconciler;
-                    SQLiteDataReader reader = reader2.ExecuteReader();
+                    SQLiteCommand command = IDX._indexConnection.CreateCommand();
+                    command.CommandText = sqlStatement;
+                    SQLiteDataReader reader = command.ExecuteReader();
                      if (reader.HasRows)
                     {
                         while (reader.Read())
@@ -318,7 +318,7 @@ namespace IDXService.Optimizer
                     }
                     
                     reader.Close();
-                    reader2.Dispose();
+                    command.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -364,9 +364,9 @@ namespace IDXService.Optimizer
                     {
                         try
                         {
-                            SQLiteCommand reader2 = IDX._indexConnection.CreateCommand();
-                            reader2.CommandText = sqlStatement;
-                            SQLiteDataReader reader = reader2.ExecuteReader();
+                            SQLiteCommand command = IDX._indexConnection.CreateCommand();
+                            command.CommandText = sqlStatement;
+                            SQLiteDataReader reader = command.ExecuteReader();
                             if (reader.HasRows)
                             {
                                 while (reader.Read())
@@ -385,7 +385,7 @@ namespace IDXService.Optimizer
 
                             
                             reader.Close();
-                            reader2.Dispose();
+                            command.Dispose();
                         }
                         catch(Exception ex)
                         {
@@ -423,7 +423,7 @@ namespace IDXService.Optimizer
             {
                 string recId = string.Empty;
                 string val = string.Empty;
-                bool returnStatus = false;
+                bool elementFound = false;
 
                 string sqlElementForReconciler = IDX.serviceSettings.UseCustomSqlServer == true ? "SELECT TOP(1) Id,ElementValue FROM Element WHERE Optimized=0;" : "SELECT Id,ElementValue FROM Element WHERE Optimized=0 LIMIT 1;";
 
@@ -438,12 +438,12 @@ namespace IDXService.Optimizer
                             {
                                 recId = sqlAnswer.Rows[0]["Id"].ToString();
                                 val = sqlAnswer.Rows[0]["ElementValue"].ToString();
-                                returnStatus = true;
+                                elementFound = true;
                             }
                             catch
                             {
                                 Log.WriteLog("Error during SQL Optimizer getNextRecord", LogType.Master);
-                                returnStatus = false;
+                                elementFound = false;
                             }
                         }
                     }
@@ -452,9 +452,9 @@ namespace IDXService.Optimizer
                 {
                     try
                     {
-                        SQLiteCommand reader2 = IDX._indexConnection.CreateCommand();
-                        reader2.CommandText = sqlElementForReconciler;
-                        SQLiteDataReader reader = reader2.ExecuteReader();
+                        SQLiteCommand command = IDX._indexConnection.CreateCommand();
+                        command.CommandText = sqlElementForReconciler;
+                        SQLiteDataReader reader = command.ExecuteReader();
                         if (reader.HasRows)
                         {
                             while (reader.Read())
@@ -463,18 +463,18 @@ namespace IDXService.Optimizer
                                 {
                                     recId = reader.GetString(0);
                                     val = reader.GetString(1);
-                                    returnStatus = true;
+                                    elementFound = true;
                                 }
                                 catch
                                 {
                                     Log.WriteLog("Error during SQLite Optimizer getNextRecord", LogType.Master);
-                                    returnStatus = false;
+                                    elementFound = false;
                                 }
                             }
                         }
                         
                         reader.Close();
-                        reader2.Dispose(); 
+                        command.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -482,7 +482,7 @@ namespace IDXService.Optimizer
                     }
                 }
 
-                if (returnStatus == true)
+                if (elementFound == true)
                 {
                     IDX.OptimizerIsActive = true;
                     // Single quotes are doubled because the value is placed inside SQL string
@@ -513,9 +513,9 @@ namespace IDXService.Optimizer
                     {
                         try
                         {
-                            SQLiteCommand reader2 = IDX._indexConnection.CreateCommand();
-                            reader2.CommandText = sqlElementForReconciler;
-                            SQLiteDataReader reader = reader2.ExecuteReader();
+                            SQLiteCommand command = IDX._indexConnection.CreateCommand();
+                            command.CommandText = sqlElementForReconciler;
+                            SQLiteDataReader reader = command.ExecuteReader();
                             if (reader.HasRows)
                             {
                                 while (reader.Read())
@@ -533,7 +533,7 @@ namespace IDXService.Optimizer
 
                             
                             reader.Close();
-                            reader2.Dispose();
+                            command.Dispose();
                         }
                         catch (Exception ex)
                         {
