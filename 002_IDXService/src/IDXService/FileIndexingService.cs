@@ -723,7 +723,7 @@ namespace IDXService
                             }
 
                             IDX.FlushToDisk("UPDATE Folder SET IsNew=1;", LogType.IndexingService, DatabaseType.Folder);
-                            System.Threading.Thread.Sleep(1000);
+                            Thread.Sleep(1000);
                             IDX.LoadElements();
                             IDX.LoadDocuments();
                             LoadFolders(true);

@@ -10,9 +10,8 @@ namespace IDXService
     /// </summary>
     public class LoadDocxFile
     {
-        public static string Load(string file)
+        public static string Load(string documentPath)
         {
-            var documentPath = file;
             string text = string.Empty;
 
             try

@@ -144,7 +144,7 @@ namespace IDXService.BadExtensionAnalyzer
                                                     if (fieldType == typeof(bool)) { value = reader.GetBoolean(i).ToString(); }
                                                     if (fieldType == typeof(DateTime)) { value = reader.GetDateTime(i).ToString(); }
                                                     if (fieldType == typeof(TimeSpan)) { value = reader.GetDateTime(i).ToString(); }
-                                                    if (fieldType == typeof(string)) { value = reader.GetString(i).ToString(); }
+                                                    if (fieldType == typeof(string)) { value = reader.GetString(i); }
                                                     if (fieldType == null) { value = string.Empty; }
                                                 }
                                                 catch

@@ -48,7 +48,7 @@ namespace IDXService.LargeFileAnalyzer
                 {
                     try
                     {
-                        foreach (SingleDocumentObject singleDocument in SingleIndexQueue.ToList<SingleDocumentObject>())
+                        foreach (SingleDocumentObject singleDocument in SingleIndexQueue.ToList())
                         {
                             if (IDX.generalSettings.IndexingAllowed)
                             {
@@ -64,7 +64,7 @@ namespace IDXService.LargeFileAnalyzer
                                 if (fileType.Length > 0)
                                 {
                                     var fileText = IDX.LoadFileContentsIntoString(filePath, fileType);
-                                    fileText = System.IO.Path.GetFileNameWithoutExtension(filePath) + "," + fileText;
+                                    fileText = Path.GetFileNameWithoutExtension(filePath) + "," + fileText;
                                     fileText = Regex.Replace(fileText, @"\t|\n|\r", ";");
 
                                 if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog("FileText value is " + fileText, LogType.Optimizer); }
@@ -160,7 +160,7 @@ namespace IDXService.LargeFileAnalyzer
             catch (Exception ex)
             {
                 Log.WriteLog(string.Format("large file error {0}", documentId), LogType.Optimizer);
-                if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer); }
+                if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog(ex.ToString(), LogType.Optimizer); }
             }
         }
 
@@ -239,7 +239,7 @@ namespace IDXService.LargeFileAnalyzer
             }
             catch (Exception ex)
             {
-                Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                Log.WriteLog(ex.ToString(), LogType.Optimizer);
             }
         }
 

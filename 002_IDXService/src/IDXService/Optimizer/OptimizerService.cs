@@ -33,7 +33,7 @@ namespace IDXService.Optimizer
         /// threw, so a failing document is not picked again on the next pass; not when indexing was
         /// switched off meanwhile, so that a skipped document is picked again.
         /// </summary>
-        private void ProcessSingleDocument(int singleDocumentId, string singleDocumentPath)
+        private void ProcessSingleDocument(int documentId, string filePath)
         {
             if (IDX.generalSettings.IndexingAllowed)
             {
@@ -49,10 +49,7 @@ namespace IDXService.Optimizer
                     // change between the outer check and the start of the work.
                     if (IDX.generalSettings.IndexingAllowed)
                     {
-                        IDX.CurrentDocumentBeingIndexed = singleDocumentPath;
-
-                        string filePath = singleDocumentPath;
-                        int documentId = singleDocumentId;
+                        IDX.CurrentDocumentBeingIndexed = filePath;
 
                         if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog("Commencing pass on " + filePath, LogType.Optimizer); }
 
@@ -67,7 +64,7 @@ namespace IDXService.Optimizer
                             var fileText = IDX.LoadFileContentsIntoString(filePath, fileType);
                             // The file name without its extension goes in front of the text, so a
                             // document can be found by its name even if its body yields nothing.
-                            fileText = System.IO.Path.GetFileNameWithoutExtension(filePath) + "," + fileText;
+                            fileText = Path.GetFileNameWithoutExtension(filePath) + "," + fileText;
                             // Each tab, CR and LF becomes its own ';', so "a\r\nb" gives "a;;b".
                             fileText = Regex.Replace(fileText, @"\t|\n|\r", ";");
 
@@ -141,7 +138,7 @@ namespace IDXService.Optimizer
                 // forms rely on the database comparing the text with the numeric column.
                 if (IDX.generalSettings.IndexingAllowed)
                 {
-                    IDX.FlushToDisk(string.Format("UPDATE Document SET Optimized=1 WHERE Id='{0}';", singleDocumentId), LogType.Optimizer);
+                    IDX.FlushToDisk(string.Format("UPDATE Document SET Optimized=1 WHERE Id='{0}';", documentId), LogType.Optimizer);
                 }
                 IDX.IndexingInProgress = false;
             }
@@ -201,7 +198,7 @@ namespace IDXService.Optimizer
             {
                 // Only the id is logged normally. The full exception is logged only in debug mode.
                 Log.WriteLog(string.Format("optimise error {0}", documentId), LogType.Optimizer);
-                if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer); }
+                if (IDX.generalSettings.CustomSettings.DebugMode == true) { Log.WriteLog(ex.ToString(), LogType.Optimizer); }
             }
         }
 
@@ -223,7 +220,7 @@ namespace IDXService.Optimizer
                     {
                         try
                         {
-                            answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0 ? true : false;
+                            answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0;
                         }
                         catch
                         {
@@ -245,7 +242,7 @@ namespace IDXService.Optimizer
                         {
                             try
                             {
-                                answer = reader.GetInt32(0) > 0 ? true : false;
+                                answer = reader.GetInt32(0) > 0;
                             }
                             catch
                             {
@@ -261,7 +258,7 @@ namespace IDXService.Optimizer
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                    Log.WriteLog(ex.ToString(), LogType.Optimizer);
                 }
             }
 
@@ -286,7 +283,7 @@ namespace IDXService.Optimizer
                     {
                         try
                         {
-                            answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0 ? true : false;
+                            answer = Convert.ToInt32(sqlAnswer.Rows[0][0]) > 0;
                         }
                         catch
                         {
@@ -308,7 +305,7 @@ namespace IDXService.Optimizer
                         {
                             try
                             {
-                                answer = reader.GetInt32(0) > 0 ? true : false;
+                                answer = reader.GetInt32(0) > 0;
                             }
                             catch
                             {
@@ -322,7 +319,7 @@ namespace IDXService.Optimizer
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                    Log.WriteLog(ex.ToString(), LogType.Optimizer);
                 }
             }
 
@@ -373,7 +370,7 @@ namespace IDXService.Optimizer
                                 {
                                     try
                                     {
-                                        documentId = Convert.ToInt32(reader.GetInt32(0));
+                                        documentId = reader.GetInt32(0);
                                         documentPath = reader.GetString(1);
                                     }
                                     catch
@@ -389,7 +386,7 @@ namespace IDXService.Optimizer
                         }
                         catch(Exception ex)
                         {
-                            Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                            Log.WriteLog(ex.ToString(), LogType.Optimizer);
                         }
                     }
 
@@ -478,7 +475,7 @@ namespace IDXService.Optimizer
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                        Log.WriteLog(ex.ToString(), LogType.Optimizer);
                     }
                 }
 
@@ -537,7 +534,7 @@ namespace IDXService.Optimizer
                         }
                         catch (Exception ex)
                         {
-                            Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                            Log.WriteLog(ex.ToString(), LogType.Optimizer);
                         }
                     }
                     
@@ -651,7 +648,7 @@ namespace IDXService.Optimizer
             }
             catch (Exception ex)
             {
-                Log.WriteLog(string.Format("{0}", ex.ToString()), LogType.Optimizer);
+                Log.WriteLog(ex.ToString(), LogType.Optimizer);
             }
         }
     }
