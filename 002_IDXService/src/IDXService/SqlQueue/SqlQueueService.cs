@@ -50,7 +50,7 @@ namespace IDXService.SqlQueue
                                 {
                                     try
                                     {
-                                        // an item leaves the queue once it is written; a failed write is tried again on the next pass
+                                        // an item leaves the queue once it is written; a failed write to the SQL server is tried again on the next pass
                                         IDX.SqlElement element = IDX.SqlElements.Peek();
                                         if (element != null)
                                         {
